@@ -15,6 +15,13 @@ namespace yvAddressBook_WAB
         private ValueType mDateTo;
         private ValueType mDateFrom;
 
+        unsafe public AddressBook()
+        {
+            unmWab* wab = (unmWab*)Module1.@new((uint)sizeof(unmWab));
+            *wab = default(unmWab);
+            m_unmWab = wab;
+        }
+
         unsafe private void ReleaseWab()
         {
             unmWab* wab = m_unmWab;
@@ -30,7 +37,7 @@ namespace yvAddressBook_WAB
         }
         unsafe public int AddColumn(uint AbPropTag)
         {
-            return Module1.yn(m_unmWab, AbPropTag);
+            return Module1.GetOrAddPropTagIndex(m_unmWab, AbPropTag);
         }
         unsafe public int ColumnCount()
         {

@@ -1,0 +1,169 @@
+// Stand-in for the C++/CLI start-up code that Module1 names: its types, flags and exit lists. No
+// job runs through it.
+using System;
+using System.Runtime.InteropServices;
+using b;
+
+namespace b
+{
+	internal struct LanguageSupport
+	{
+	}
+
+	internal struct i
+	{
+	}
+
+	internal struct m
+	{
+	}
+
+	internal class ThisModule
+	{
+	}
+
+	internal class Progress
+	{
+		internal enum State
+		{
+			Uninitialized,
+			Started,
+			Completed
+		}
+	}
+}
+
+internal enum __enative_startup_state
+{
+	__uninitialized,
+	__initializing,
+	__initialized
+}
+
+internal partial class Module1
+{
+	// uint.MaxValue: no DllMain call is in progress.
+	internal static uint __native_dllmain_reason = uint.MaxValue;
+
+	internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+	internal static __enative_startup_state __native_startup_state;
+
+	// Counted initializations; the last one released uninitializes the default domain.
+	internal static int js;
+
+	// The default domain is initialized (jp), needs uninitializing (jq), native start-up ran (jr),
+	// and the C runtime was started on this path (ka).
+	internal static bool jp;
+
+	internal static bool jq;
+
+	internal static bool jr;
+
+	internal static bool ka;
+
+	// The process exit list: begin (ki), end (kh) and capacity (kg).
+	internal static unsafe delegate*<void>* ki;
+
+	internal static unsafe delegate*<void>* kh;
+
+	internal static uint kg;
+
+	internal static bool sq()
+	{
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	// A mixed module always has native code to start.
+	internal static bool sr()
+	{
+		return true;
+	}
+
+	internal static bool tx()
+	{
+		return Module1.initialized;
+	}
+
+	internal static void tw()
+	{
+		Module1.initialized = true;
+	}
+
+	internal unsafe static void ti(LanguageSupport* h)
+	{
+		Module1.InitializeDefaultAppDomain(h);
+		Module1.RegisterUnloadHandler(h);
+		Module1.moduleInitialized = 1;
+		Module1.jq = true;
+	}
+
+	internal static void su()
+	{
+		Module1._initatexit_m();
+		Module1._initatexit_app_domain();
+		Module1.jp = true;
+	}
+
+	internal unsafe static void tl()
+	{
+		Module1.UninitializeDefaultDomain(null);
+	}
+
+	internal static void ub()
+	{
+		Module1._exit_callback();
+	}
+
+	internal unsafe static void uj(m* h, object value)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(value);
+		*(int*)h = (int)intPtr;
+	}
+
+	/// <summary>
+	/// Appends func to an exit list; -1 when the list is full or was never allocated.
+	/// </summary>
+	internal unsafe static int AppendExit(delegate*<void>* begin, ref delegate*<void>* end, uint size, delegate*<void> func)
+	{
+		if (begin == null || end - begin >= size)
+		{
+			return -1;
+		}
+		*end = func;
+		end++;
+		return 0;
+	}
+
+	/// <summary>
+	/// Runs an exit list in reverse order of registration and empties it.
+	/// </summary>
+	internal unsafe static void RunExit(delegate*<void>* begin, ref delegate*<void>* end)
+	{
+		while (end > begin)
+		{
+			end--;
+			(*end)();
+		}
+	}
+
+	internal unsafe static int _atexit_m(delegate*<void> func)
+	{
+		return Module1.AppendExit(Module1.ki, ref Module1.kh, Module1.kg, func);
+	}
+
+	internal unsafe static int _atexit_m_appdomain(delegate*<void> func)
+	{
+		return Module1.AppendExit(Module1.__onexitbegin_app_domain, ref Module1.__onexitend_app_domain, Module1.__exit_list_size_app_domain, func);
+	}
+
+	internal unsafe static void _exit_callback()
+	{
+		Module1.RunExit(Module1.ki, ref Module1.kh);
+	}
+
+	internal unsafe static void _app_exit_callback()
+	{
+		Module1.RunExit(Module1.__onexitbegin_app_domain, ref Module1.__onexitend_app_domain);
+	}
+}
