@@ -87,6 +87,18 @@ internal partial class Module1
 		return data;
 	}
 
+	/// <summary>
+	/// Copies the characters of pData into new string data with room for nChars.
+	/// </summary>
+	internal unsafe static CStringData* CopyStringData(CStringData* pData, int nChars)
+	{
+		int nLength = *(int*)((nint)pData + 4);
+		CStringData* data = Module1.AllocStringData(nChars);
+		Module1.CopyCharacters((ushort*)Module1.GetStringData(data), (uint)(nChars + 1), (ushort*)Module1.GetStringData(pData), nLength + 1);
+		*(int*)((nint)data + 4) = nLength;
+		return data;
+	}
+
 	internal unsafe static void SetStringLength(hd* h, int nLength)
 	{
 		*(int*)((nint)Module1.GetData(h) + 4) = nLength;
@@ -130,11 +142,7 @@ internal partial class Module1
 	{
 		if (Module1.IsStringDataLocked(pData))
 		{
-			int nLength = *(int*)((nint)pData + 4);
-			CStringData* copy = Module1.AllocStringData(nLength);
-			Module1.CopyCharacters((ushort*)Module1.GetStringData(copy), (uint)(nLength + 1), (ushort*)Module1.GetStringData(pData), nLength + 1);
-			*(int*)((nint)copy + 4) = nLength;
-			return copy;
+			return Module1.CopyStringData(pData, *(int*)((nint)pData + 4));
 		}
 		Module1.AddRefStringData(pData);
 		return pData;
@@ -158,10 +166,7 @@ internal partial class Module1
 	internal unsafe static void aax(hd* h, int nLength)
 	{
 		CStringData* old = Module1.GetData(h);
-		int oldLength = *(int*)((nint)old + 4);
-		CStringData* data = Module1.AllocStringData(nLength);
-		Module1.CopyCharacters((ushort*)Module1.GetStringData(data), (uint)(nLength + 1), Module1.GetChars(h), oldLength + 1);
-		*(int*)((nint)data + 4) = oldLength;
+		CStringData* data = Module1.CopyStringData(old, nLength);
 		if (Module1.InterlockedDecrement((int*)((nint)old + 12)) <= 0)
 		{
 			Module1.delete(old);

@@ -26,18 +26,14 @@ namespace b
 	{
 		internal enum State
 		{
-			Uninitialized,
-			Started,
-			Completed
+			Uninitialized
 		}
 	}
 }
 
 internal enum __enative_startup_state
 {
-	__uninitialized,
-	__initializing,
-	__initialized
+	__uninitialized
 }
 
 internal partial class Module1

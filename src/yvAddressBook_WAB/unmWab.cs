@@ -4,14 +4,12 @@ using yvAddressBook_WAB;
 
 namespace yvAddressBook_WAB
 {
-    [StructLayout(LayoutKind.Sequential)]
     internal unsafe struct unmPropTagArray
     {
         public int UBound;
         public fixed uint Tags[101];
     }
 
-    [StructLayout(LayoutKind.Sequential)]
     internal struct unmRowArray
     {
         public int UBound;
