@@ -720,7 +720,7 @@ internal partial class Module1
 		*(int*)h = (int)ptr;
 		if ((byte)((*(int*)src == 0) ? 1 : 0) == 0 && (byte)(((nint)ptr == 0) ? 1 : 0) != 0)
 		{
-			Module1.un(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
 		return h;
 	}
@@ -750,7 +750,7 @@ internal partial class Module1
 		{
 			*(short*)h = 10;
 			*(int*)((nint)h + 8) = num;
-			Module1.un(num);
+			Module1.AtlThrow(num);
 		}
 		return h;
 	}
@@ -767,7 +767,7 @@ internal partial class Module1
 		{
 			*(short*)h = 10;
 			*(int*)((nint)h + 8) = num;
-			Module1.un(num);
+			Module1.AtlThrow(num);
 		}
 	}
 
@@ -800,7 +800,7 @@ internal partial class Module1
 
 	internal unsafe static void RegisterReleaseFactories()
 	{
-		Module1._atexit_m((delegate*<void>)(&Module1.wk));
+		Module1._atexit_m((delegate*<void>)(&Module1.ReleaseFactoriesExit));
 	}
 
 	[SpecialName]
@@ -850,15 +850,15 @@ internal partial class Module1
 		case 80:
 			return nError;
 		case 12:
-			Module1.un(-2147024882);
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024882);
+			Module1.AtlThrow(-2147024809);
 			return nError;
 		case 22:
 		case 34:
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024809);
 			return nError;
 		default:
-			Module1.un(-2147467259);
+			Module1.AtlThrow(-2147467259);
 			return 0;
 		}
 	}
@@ -871,17 +871,17 @@ internal partial class Module1
 		case 80:
 			return;
 		case 12:
-			Module1.un(-2147024882);
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024882);
+			Module1.AtlThrow(-2147024809);
 			break;
 		case 22:
 		case 34:
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024809);
 			break;
 		}
 		// Every error code that falls through the switch, including the cases above it, ends up
 		// raising the general failure.
-		Module1.un(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	internal unsafe static void CheckedWmemcpy(ushort* _S1, uint _N1, ushort* _S2, uint _N)
@@ -892,15 +892,15 @@ internal partial class Module1
 		case 80:
 			return;
 		case 12:
-			Module1.un(-2147024882);
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024882);
+			Module1.AtlThrow(-2147024809);
 			break;
 		case 22:
 		case 34:
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024809);
 			break;
 		}
-		Module1.un(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	internal unsafe static void CheckedMemmove(void* _S1, uint _S1max, void* _S2, uint _N)
@@ -911,15 +911,15 @@ internal partial class Module1
 		case 80:
 			return;
 		case 12:
-			Module1.un(-2147024882);
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024882);
+			Module1.AtlThrow(-2147024809);
 			break;
 		case 22:
 		case 34:
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024809);
 			break;
 		}
-		Module1.un(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	internal unsafe static ATLSTRINGRESOURCEIMAGE* FindStringResourceImage(HINSTANCE__* hInstance, uint id)
@@ -931,7 +931,7 @@ internal partial class Module1
 		{
 			return null;
 		}
-		return Module1.wz(hInstance, ptr, id);
+		return Module1.GetStringResourceImage(hInstance, ptr, id);
 	}
 
 	internal unsafe static ATLSTRINGRESOURCEIMAGE* FindStringResourceImage(HINSTANCE__* hInstance, uint id, ushort wLanguage)
@@ -941,12 +941,12 @@ internal partial class Module1
 		{
 			return null;
 		}
-		return Module1.wz(hInstance, ptr, id);
+		return Module1.GetStringResourceImage(hInstance, ptr, id);
 	}
 
 	internal unsafe static void RegisterStringManagerExit()
 	{
-		Module1._atexit_m((delegate*<void>)(&Module1.xz));
+		Module1._atexit_m((delegate*<void>)(&Module1.StringManagerExit));
 	}
 
 	internal unsafe static void* GetStringData(CStringData* h)
@@ -1035,15 +1035,15 @@ internal partial class Module1
 		case 80:
 			return;
 		case 12:
-			Module1.un(-2147024882);
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024882);
+			Module1.AtlThrow(-2147024809);
 			break;
 		case 22:
 		case 34:
-			Module1.un(-2147024809);
+			Module1.AtlThrow(-2147024809);
 			break;
 		}
-		Module1.un(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	/// <summary>
@@ -1142,7 +1142,7 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)newVal) >> 1);
 		}
-		Module1.aan((hd*)h, newVal, nLength);
+		Module1.SetString((CSimpleStringT*)h, newVal, nLength);
 		Module1.yp(h);
 	}
 
@@ -1214,38 +1214,13 @@ internal partial class Module1
 		*(int*)((nint)h + 412) = newVal;
 	}
 
-	internal unsafe static hc* AssignString(hc* h, hc* strSrc)
+	internal unsafe static CStringT* AssignString(CStringT* h, CStringT* strSrc)
 	{
-		Module1.aaa((hd*)h, (hd*)strSrc);
+		Module1.AssignString((CSimpleStringT*)h, (CSimpleStringT*)strSrc);
 		return h;
 	}
 
-	internal unsafe static hc* AssignString(hc* h, ushort* pszSrc)
-	{
-		ushort* ptr;
-		int nLength;
-		if (pszSrc == null)
-		{
-			nLength = 0;
-		}
-		else
-		{
-			ptr = pszSrc;
-			if (*(short*)pszSrc != 0)
-			{
-				do
-				{
-					ptr = (ushort*)((nint)ptr + 2);
-				}
-				while (*(short*)ptr != 0);
-			}
-			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
-		}
-		Module1.aan((hd*)h, pszSrc, nLength);
-		return h;
-	}
-
-	internal unsafe static hc* AppendString(hc* h, ushort* pszSrc)
+	internal unsafe static CStringT* AssignString(CStringT* h, ushort* pszSrc)
 	{
 		ushort* ptr;
 		int nLength;
@@ -1266,33 +1241,58 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
 		}
-		Module1.aal((hd*)h, pszSrc, nLength);
+		Module1.SetString((CSimpleStringT*)h, pszSrc, nLength);
 		return h;
 	}
 
-	internal unsafe static ushort* GetStringPointer(hd* h)
+	internal unsafe static CStringT* AppendString(CStringT* h, ushort* pszSrc)
+	{
+		ushort* ptr;
+		int nLength;
+		if (pszSrc == null)
+		{
+			nLength = 0;
+		}
+		else
+		{
+			ptr = pszSrc;
+			if (*(short*)pszSrc != 0)
+			{
+				do
+				{
+					ptr = (ushort*)((nint)ptr + 2);
+				}
+				while (*(short*)ptr != 0);
+			}
+			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
+		}
+		Module1.Append((CSimpleStringT*)h, pszSrc, nLength);
+		return h;
+	}
+
+	internal unsafe static ushort* GetStringPointer(CSimpleStringT* h)
 	{
 		return (ushort*)(*(int*)h);
 	}
 
 	[SpecialName]
-	internal unsafe static hc* ConstructString(hc* h, hc* strSrc)
+	internal unsafe static CStringT* ConstructString(CStringT* h, CStringT* strSrc)
 	{
 		// Copy construction shares the source's string data block, which starts 16 bytes before
 		// the character pointer. The new string points just past that block's header.
-		CStringData* ptr = Module1.aas((CStringData*)(*(int*)strSrc - 16));
+		CStringData* ptr = Module1.CloneData((CStringData*)(*(int*)strSrc - 16));
 		*(int*)h = (int)((nint)ptr + 16);
 		return h;
 	}
 
-	internal unsafe static hc* ConstructString(hc* h, ushort* pch, int nLength, IAtlStringMgr* pStringMgr)
+	internal unsafe static CStringT* ConstructString(CStringT* h, ushort* pch, int nLength, IAtlStringMgr* pStringMgr)
 	{
-		Module1.zy((hd*)h, pch, nLength, pStringMgr);
+		Module1.ConstructString((CSimpleStringT*)h, pch, nLength, pStringMgr);
 		return h;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool CheckImplicitLoad(hc* h, void* pv)
+	internal unsafe static bool CheckImplicitLoad(CStringT* h, void* pv)
 	{
 		bool result = false;
 		// A pointer with no bits above the low 16 is taken as a resource id instead of a string
@@ -1301,17 +1301,17 @@ internal partial class Module1
 		if (pv != null && ((nint)pv & -65536) == 0)
 		{
 			uint nID = (ushort)(nint)pv;
-			HINSTANCE__* ptr = Module1.xb(nID, 0);
+			HINSTANCE__* ptr = Module1.FindResourceInstance(nID, 0);
 			if (ptr != null)
 			{
-				Module1.aak(h, ptr, nID);
+				Module1.LoadStringResource(h, ptr, nID);
 			}
 			result = true;
 		}
 		return result;
 	}
 
-	internal unsafe static hd* AssignChars(hd* h, ushort* pszSrc)
+	internal unsafe static CSimpleStringT* AssignChars(CSimpleStringT* h, ushort* pszSrc)
 	{
 		ushort* ptr;
 		int nLength;
@@ -1332,11 +1332,11 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
 		}
-		Module1.aan(h, pszSrc, nLength);
+		Module1.SetString(h, pszSrc, nLength);
 		return h;
 	}
 
-	internal unsafe static hd* AppendChars(hd* h, ushort* pszSrc)
+	internal unsafe static CSimpleStringT* AppendChars(CSimpleStringT* h, ushort* pszSrc)
 	{
 		ushort* ptr;
 		int nLength;
@@ -1357,16 +1357,16 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
 		}
-		Module1.aal(h, pszSrc, nLength);
+		Module1.Append(h, pszSrc, nLength);
 		return h;
 	}
 
-	internal unsafe static ushort* GetChars(hd* h)
+	internal unsafe static ushort* GetChars(CSimpleStringT* h)
 	{
 		return (ushort*)(*(int*)h);
 	}
 
-	internal unsafe static ushort* GetBufferMin(hd* h, int nMinBufferLength)
+	internal unsafe static ushort* GetBufferMin(CSimpleStringT* h, int nMinBufferLength)
 	{
 		CStringData* ptr = (CStringData*)(*(int*)h - 16);
 		// The buffer is reallocated when it is shared (reference count at offset 12 above 1, so 1
@@ -1397,30 +1397,30 @@ internal partial class Module1
 		return (int)((long)((nint)ptr - (nint)psz) >> 1);
 	}
 
-	internal unsafe static CStringData* GetData(hd* h)
+	internal unsafe static CStringData* GetData(CSimpleStringT* h)
 	{
 		return (CStringData*)(*(int*)h - 16);
 	}
 
-	internal unsafe static int LoadStringResource(hc* h, uint nID)
+	internal unsafe static int LoadStringResource(CStringT* h, uint nID)
 	{
-		HINSTANCE__* ptr = Module1.xb(nID, 0);
+		HINSTANCE__* ptr = Module1.FindResourceInstance(nID, 0);
 		if (ptr == null)
 		{
 			return 0;
 		}
-		return Module1.aak(h, ptr, nID);
+		return Module1.LoadStringResource(h, ptr, nID);
 	}
 
 	[SpecialName]
-	internal unsafe static hd* CopyConstructString(hd* h, hd* strSrc)
+	internal unsafe static CSimpleStringT* CopyConstructString(CSimpleStringT* h, CSimpleStringT* strSrc)
 	{
 		CStringData* pData = (CStringData*)(*(int*)strSrc - 16);
-		*(int*)h = (int)((nint)Module1.aas(pData) + 16);
+		*(int*)h = (int)((nint)Module1.CloneData(pData) + 16);
 		return h;
 	}
 
-	internal unsafe static void Append(hd* h, ushort* pszSrc)
+	internal unsafe static void Append(CSimpleStringT* h, ushort* pszSrc)
 	{
 		ushort* ptr;
 		int nLength;
@@ -1441,10 +1441,10 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
 		}
-		Module1.aal(h, pszSrc, nLength);
+		Module1.Append(h, pszSrc, nLength);
 	}
 
-	internal unsafe static void SetString(hd* h, ushort* pszSrc)
+	internal unsafe static void SetString(CSimpleStringT* h, ushort* pszSrc)
 	{
 		ushort* ptr;
 		int nLength;
@@ -1465,7 +1465,7 @@ internal partial class Module1
 			}
 			nLength = (int)((long)((nint)ptr - (nint)pszSrc) >> 1);
 		}
-		Module1.aan(h, pszSrc, nLength);
+		Module1.SetString(h, pszSrc, nLength);
 	}
 
 	internal unsafe static void CopyCharacters(ushort* pchDest, uint nDestLen, ushort* pchSrc, int nChars)
@@ -1473,12 +1473,12 @@ internal partial class Module1
 		Module1.memcpy_s(pchDest, nDestLen << 1, pchSrc, (uint)(nChars << 1));
 	}
 
-	internal unsafe static void Attach(hd* h, CStringData* pData)
+	internal unsafe static void Attach(CSimpleStringT* h, CStringData* pData)
 	{
 		*(int*)h = (int)((nint)pData + 16);
 	}
 
-	internal unsafe static ushort* PrepareBuffer(hd* h, int nLength)
+	internal unsafe static ushort* PrepareBuffer(CSimpleStringT* h, int nLength)
 	{
 		CStringData* ptr = (CStringData*)(*(int*)h - 16);
 		if ((1 - *(int*)((nint)ptr + 12) | *(int*)((nint)ptr + 8) - nLength) < 0)
@@ -1495,10 +1495,10 @@ internal partial class Module1
 
 	internal static void ThrowMemoryException()
 	{
-		Module1.un(-2147024882);
+		Module1.AtlThrow(-2147024882);
 	}
 
-	internal unsafe static void EnsureBuffer(hd* h, int nLength)
+	internal unsafe static void EnsureBuffer(CSimpleStringT* h, int nLength)
 	{
 		// Growth rule: never shrink below the current length at offset 4, and copy the data out
 		// when it is shared rather than resize it in place.
@@ -1510,7 +1510,7 @@ internal partial class Module1
 		}
 		if ((byte)((*(int*)((nint)ptr + 12) > 1) ? 1 : 0) != 0)
 		{
-			Module1.aax(h, nLength);
+			Module1.Fork(h, nLength);
 			return;
 		}
 		int num2 = *(int*)((nint)ptr + 8);
@@ -1534,12 +1534,12 @@ internal partial class Module1
 		{
 			num3 = nLength;
 		}
-		Module1.aay(h, num3);
+		Module1.Reallocate(h, num3);
 	}
 
 	internal unsafe static HINSTANCE__* FindResourceInstance(uint nID)
 	{
-		return Module1.xb(nID, 0);
+		return Module1.FindResourceInstance(nID, 0);
 	}
 
 	internal static int AddChecked(int tLeft, int tRight)
@@ -1550,7 +1550,7 @@ internal partial class Module1
 		{
 			return tLeft + tRight;
 		}
-		Module1.un(-2147024809);
+		Module1.AtlThrow(-2147024809);
 		return 0;
 	}
 
@@ -1574,7 +1574,7 @@ internal partial class Module1
 
 	internal unsafe static void RegisterCleanup()
 	{
-		Module1._atexit_m((delegate*<void>)(&Module1.aca));
+		Module1._atexit_m((delegate*<void>)(&Module1.CleanupExit));
 	}
 
 	internal unsafe static ushort* AllocBstr(ushort* pchData, int nDataLength)

@@ -1,9 +1,8 @@
-// Stand-in for what Module1 names from ATL: its types are reached only through pointers, and hc/hd
-// (the ATL strings) point at string data laid out as Module1 uses it: length at 4, capacity at 8,
-// references at 12, characters at 16. No job runs through them.
+// Stand-in for what Module1 names from ATL: its types are reached only through pointers, and the
+// strings (CStringT, CSimpleStringT) point at string data laid out as Module1 uses it: length at 4,
+// capacity at 8, references at 12, characters at 16. No job runs through them.
 using System.Runtime.InteropServices;
 using ATL;
-using b;
 
 namespace ATL
 {
@@ -50,15 +49,12 @@ namespace ATL
 	internal struct ATLSTRINGRESOURCEIMAGE
 	{
 	}
-}
 
-namespace b
-{
-	internal struct hc
+	internal struct CStringT
 	{
 	}
 
-	internal struct hd
+	internal struct CSimpleStringT
 	{
 	}
 }
@@ -68,7 +64,7 @@ internal partial class Module1
 	/// <summary>
 	/// Raises a failed HRESULT as an exception.
 	/// </summary>
-	internal static void un(int hr)
+	internal static void AtlThrow(int hr)
 	{
 		throw Marshal.GetExceptionForHR(hr);
 	}
@@ -99,7 +95,7 @@ internal partial class Module1
 		return data;
 	}
 
-	internal unsafe static void SetStringLength(hd* h, int nLength)
+	internal unsafe static void SetStringLength(CSimpleStringT* h, int nLength)
 	{
 		*(int*)((nint)Module1.GetData(h) + 4) = nLength;
 		*(ushort*)((nint)Module1.GetChars(h) + nLength * 2) = 0;
@@ -108,7 +104,7 @@ internal partial class Module1
 	/// <summary>
 	/// Sets the string to nLength characters of pszSrc.
 	/// </summary>
-	internal unsafe static void aan(hd* h, ushort* pszSrc, int nLength)
+	internal unsafe static void SetString(CSimpleStringT* h, ushort* pszSrc, int nLength)
 	{
 		ushort* buffer = Module1.PrepareBuffer(h, nLength);
 		Module1.CopyCharacters(buffer, (uint)nLength, pszSrc, nLength);
@@ -118,7 +114,7 @@ internal partial class Module1
 	/// <summary>
 	/// Appends nLength characters of pszSrc to the string.
 	/// </summary>
-	internal unsafe static void aal(hd* h, ushort* pszSrc, int nLength)
+	internal unsafe static void Append(CSimpleStringT* h, ushort* pszSrc, int nLength)
 	{
 		int oldLength = *(int*)((nint)Module1.GetData(h) + 4);
 		int newLength = Module1.AddChecked(oldLength, nLength);
@@ -130,15 +126,15 @@ internal partial class Module1
 	/// <summary>
 	/// Assigns a copy of strSrc to the string.
 	/// </summary>
-	internal unsafe static void aaa(hd* h, hd* strSrc)
+	internal unsafe static void AssignString(CSimpleStringT* h, CSimpleStringT* strSrc)
 	{
-		Module1.aan(h, Module1.GetChars(strSrc), *(int*)((nint)Module1.GetData(strSrc) + 4));
+		Module1.SetString(h, Module1.GetChars(strSrc), *(int*)((nint)Module1.GetData(strSrc) + 4));
 	}
 
 	/// <summary>
 	/// Shares string data: one more reference to it, or a copy when it is locked.
 	/// </summary>
-	internal unsafe static CStringData* aas(CStringData* pData)
+	internal unsafe static CStringData* CloneData(CStringData* pData)
 	{
 		if (Module1.IsStringDataLocked(pData))
 		{
@@ -151,19 +147,19 @@ internal partial class Module1
 	/// <summary>
 	/// Constructs the string from nLength characters of pch.
 	/// </summary>
-	internal unsafe static void zy(hd* h, ushort* pch, int nLength, IAtlStringMgr* pStringMgr)
+	internal unsafe static void ConstructString(CSimpleStringT* h, ushort* pch, int nLength, IAtlStringMgr* pStringMgr)
 	{
 		CStringData* data = Module1.AllocStringData(nLength);
 		*(int*)data = (int)pStringMgr;
 		Module1.Attach(h, data);
-		Module1.aan(h, pch, nLength);
+		Module1.SetString(h, pch, nLength);
 	}
 
 	/// <summary>
 	/// Forks the string: moves its characters into data of its own with room for nLength, and
 	/// drops its reference to the old data.
 	/// </summary>
-	internal unsafe static void aax(hd* h, int nLength)
+	internal unsafe static void Fork(CSimpleStringT* h, int nLength)
 	{
 		CStringData* old = Module1.GetData(h);
 		CStringData* data = Module1.CopyStringData(old, nLength);
@@ -177,29 +173,29 @@ internal partial class Module1
 	/// <summary>
 	/// Grows the string's buffer to nLength characters.
 	/// </summary>
-	internal unsafe static void aay(hd* h, int nLength)
+	internal unsafe static void Reallocate(CSimpleStringT* h, int nLength)
 	{
-		Module1.aax(h, nLength);
+		Module1.Fork(h, nLength);
 	}
 
 	/// <summary>
 	/// Loads string resource nID of hInstance into the string; 0 when it has none.
 	/// </summary>
-	internal unsafe static int aak(hc* h, HINSTANCE__* hInstance, uint nID)
+	internal unsafe static int LoadStringResource(CStringT* h, HINSTANCE__* hInstance, uint nID)
 	{
 		ATLSTRINGRESOURCEIMAGE* image = Module1.FindStringResourceImage(hInstance, nID);
 		if (image == null)
 		{
 			return 0;
 		}
-		Module1.aan((hd*)h, (ushort*)((nint)image + 2), *(ushort*)image);
+		Module1.SetString((CSimpleStringT*)h, (ushort*)((nint)image + 2), *(ushort*)image);
 		return 1;
 	}
 
 	/// <summary>
 	/// The module's resource instance when it holds string nID, else null.
 	/// </summary>
-	internal unsafe static HINSTANCE__* xb(uint nID, ushort wLanguage)
+	internal unsafe static HINSTANCE__* FindResourceInstance(uint nID, ushort wLanguage)
 	{
 		HINSTANCE__* hInstance = (HINSTANCE__*)Marshal.GetHINSTANCE(typeof(Module1).Module);
 		return Module1.FindStringResourceImage(hInstance, nID, wLanguage) != null ? hInstance : null;
@@ -209,7 +205,7 @@ internal partial class Module1
 	/// Finds string id in its loaded block of 16: each entry is a length word followed by that
 	/// many characters.
 	/// </summary>
-	internal unsafe static ATLSTRINGRESOURCEIMAGE* wz(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
+	internal unsafe static ATLSTRINGRESOURCEIMAGE* GetStringResourceImage(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
 	{
 		byte* block = (byte*)Module1.LockResource(Module1.LoadResource(hInstance, hResource));
 		if (block == null)
@@ -227,15 +223,15 @@ internal partial class Module1
 
 	// Exit callbacks: the string manager, the class factories and the module hold nothing to
 	// release here.
-	internal static void xz()
+	internal static void StringManagerExit()
 	{
 	}
 
-	internal static void wk()
+	internal static void ReleaseFactoriesExit()
 	{
 	}
 
-	internal static void aca()
+	internal static void CleanupExit()
 	{
 	}
 }
