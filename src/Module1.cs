@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using ATL;
-using b;
+using CrtImplementationDetails;
 using yvAddressBook_WAB;
 
 internal partial class Module1
@@ -36,7 +36,7 @@ internal partial class Module1
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal static m moduleHandle;
+	internal static GCHandle moduleHandle;
 
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
@@ -401,13 +401,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (Module1.sq() && !jp) || (Module1.sr() && !jr && (int)__native_startup_state == 0);
+		return (Module1.IsDefaultDomain() && !defaultDomainInitialized) || (Module1.HasNativeCode() && !nativeInitialized && (int)__native_startup_state == 0);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsUninitialization()
 	{
-		return Module1.jq;
+		return Module1.needsUninitialization;
 	}
 
 	internal static void ResetModuleInitialized()
@@ -447,14 +447,14 @@ internal partial class Module1
 
 	internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* h)
 	{
-		Module1.SetHandleTarget((i*)h, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		Module1.su();
+		Module1.SetHandleTarget((GCHandle*)h, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		Module1.InitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static void RegisterUnloadHandler(LanguageSupport* h)
 	{
-		Module1.SetHandleTarget((i*)h, "The C++ module failed to load during registration for the unload events.\n");
+		Module1.SetHandleTarget((GCHandle*)h, "The C++ module failed to load during registration for the unload events.\n");
 		Module1.RegisterModuleUninitializer(new EventHandler(Module1.OnDomainUnload));
 	}
 
@@ -466,16 +466,16 @@ internal partial class Module1
 	internal unsafe static int UninitializeDefaultDomain(void* cookie)
 	{
 		Module1._exit_callback();
-		Module1.jp = false;
+		Module1.defaultDomainInitialized = false;
 		// CRT shutdown runs only when this path did the CRT start-up; the startup state is then
 		// reset so that a later initialization can run again.
-		if (Module1.ka)
+		if (Module1.crtStarted)
 		{
 			Module1._cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			Module1.ka = false;
+			Module1.crtStarted = false;
 		}
-		Module1.jr = false;
+		Module1.nativeInitialized = false;
 		return 0;
 	}
 
@@ -489,11 +489,11 @@ internal partial class Module1
 		{
 			// The final step runs only when this was the last of the counted initializations to be
 			// released.
-			bool num = Interlocked.Decrement(ref Module1.js) == 0;
+			bool num = Interlocked.Decrement(ref Module1.initializedCount) == 0;
 			Module1._app_exit_callback();
 			if ((byte)(num ? 1 : 0) != 0)
 			{
-				Module1.tl();
+				Module1.Uninitialize();
 			}
 		}
 	}
@@ -504,11 +504,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool num = (byte)((Interlocked.Decrement(ref Module1.js) == 0) ? 1u : 0u) != 0;
+			bool num = (byte)((Interlocked.Decrement(ref Module1.initializedCount) == 0) ? 1u : 0u) != 0;
 			Module1.RunAppExitCallbacks();
 			if (num)
 			{
-				Module1.tl();
+				Module1.Uninitialize();
 			}
 		}
 		catch (Exception ex)
@@ -532,17 +532,17 @@ internal partial class Module1
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			Module1.SetHandleTarget((i*)h, "The C++ module failed to load.\n");
+			Module1.SetHandleTarget((GCHandle*)h, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref Module1.js);
+				Interlocked.Increment(ref Module1.initializedCount);
 				flag = true;
 			}
-			Module1.ti(h);
+			Module1.InitializeModule(h);
 		}
 		catch (Exception ex)
 		{
@@ -552,7 +552,7 @@ internal partial class Module1
 			}
 			// The module-load exception uses the message most recently stored in the handle, which
 			// names the stage that failed.
-			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((i*)h), ex);
+			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((GCHandle*)h), ex);
 		}
 		catch
 		{
@@ -560,23 +560,23 @@ internal partial class Module1
 			{
 				Module1.Cleanup(h, null);
 			}
-			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((i*)h), (Exception)null);
+			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((GCHandle*)h), (Exception)null);
 		}
 	}
 
 	internal unsafe static LanguageSupport* CreateLanguageSupport(LanguageSupport* h)
 	{
-		Module1.AllocHandle((i*)h);
+		Module1.AllocHandle((GCHandle*)h);
 		return h;
 	}
 
 	internal unsafe static void DestroyLanguageSupport(LanguageSupport* h)
 	{
-		Module1.FreeHandle((i*)h);
+		Module1.FreeHandle((GCHandle*)h);
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static i* AllocHandle(i* h)
+	internal unsafe static GCHandle* AllocHandle(GCHandle* h)
 	{
 		// The GCHandle starts out empty; later calls store the message for the current stage in
 		// it.
@@ -586,7 +586,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void FreeHandle(i* h)
+	internal unsafe static void FreeHandle(GCHandle* h)
 	{
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)h);
 		gCHandle.Free();
@@ -594,14 +594,14 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static i* SetHandleTarget(i* h, string value)
+	internal unsafe static GCHandle* SetHandleTarget(GCHandle* h, string value)
 	{
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)h);
 		gCHandle.Target = (object)value;
 		return h;
 	}
 
-	internal unsafe static string GetHandleTarget(i* h)
+	internal unsafe static string GetHandleTarget(GCHandle* h)
 	{
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)h);
 		return (string)gCHandle.Target;
@@ -609,18 +609,18 @@ internal partial class Module1
 
 	internal unsafe static void RegisterAppDomainExit()
 	{
-		_atexit_m_appdomain((delegate*<void>)(&Module1.ub));
+		_atexit_m_appdomain((delegate*<void>)(&Module1.ProcessExitCallback));
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool EnsureReady()
 	{
-		if (!Module1.tx())
+		if (!Module1.IsInitialized())
 		{
-			Module1.tw();
+			Module1.SetInitialized();
 		}
-		return Module1.tx();
+		return Module1.IsInitialized();
 	}
 
 	[DebuggerStepThrough]
@@ -633,9 +633,9 @@ internal partial class Module1
 			// 128 bytes holds 32 four-byte function pointers, which matches the capacity of 32 set
 			// just below.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			Module1.ki = (delegate*<void>*)(void*)intPtr;
-			Module1.kh = Module1.ki;
-			Module1.kg = 32u;
+			Module1.__onexitbegin_m = (delegate*<void>*)(void*)intPtr;
+			Module1.__onexitend_m = Module1.__onexitbegin_m;
+			Module1.__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -657,14 +657,14 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void InitValueHandle(m* h, object value)
+	internal unsafe static void InitValueHandle(GCHandle* h, object value)
 	{
 		*(int*)h = 0;
-		Module1.uj(h, value);
+		Module1.SetValueHandle(h, value);
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static ValueType GetValueHandle(m* h)
+	internal unsafe static ValueType GetValueHandle(GCHandle* h)
 	{
 		uint num = (uint)(*(int*)h);
 		if (num != 0)

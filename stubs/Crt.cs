@@ -2,19 +2,11 @@
 // job runs through it.
 using System;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal struct LanguageSupport
-	{
-	}
-
-	internal struct i
-	{
-	}
-
-	internal struct m
 	{
 	}
 
@@ -46,72 +38,72 @@ internal partial class Module1
 	internal static __enative_startup_state __native_startup_state;
 
 	// Counted initializations; the last one released uninitializes the default domain.
-	internal static int js;
+	internal static int initializedCount;
 
-	// The default domain is initialized (jp), needs uninitializing (jq), native start-up ran (jr),
-	// and the C runtime was started on this path (ka).
-	internal static bool jp;
+	// The default domain is initialized, needs uninitializing, native start-up ran, and the C
+	// runtime was started on this path.
+	internal static bool defaultDomainInitialized;
 
-	internal static bool jq;
+	internal static bool needsUninitialization;
 
-	internal static bool jr;
+	internal static bool nativeInitialized;
 
-	internal static bool ka;
+	internal static bool crtStarted;
 
-	// The process exit list: begin (ki), end (kh) and capacity (kg).
-	internal static unsafe delegate*<void>* ki;
+	// The process exit list: begin, end and capacity.
+	internal static unsafe delegate*<void>* __onexitbegin_m;
 
-	internal static unsafe delegate*<void>* kh;
+	internal static unsafe delegate*<void>* __onexitend_m;
 
-	internal static uint kg;
+	internal static uint __exit_list_size;
 
-	internal static bool sq()
+	internal static bool IsDefaultDomain()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
 	// A mixed module always has native code to start.
-	internal static bool sr()
+	internal static bool HasNativeCode()
 	{
 		return true;
 	}
 
-	internal static bool tx()
+	internal static bool IsInitialized()
 	{
 		return Module1.initialized;
 	}
 
-	internal static void tw()
+	internal static void SetInitialized()
 	{
 		Module1.initialized = true;
 	}
 
-	internal unsafe static void ti(LanguageSupport* h)
+	internal unsafe static void InitializeModule(LanguageSupport* h)
 	{
 		Module1.InitializeDefaultAppDomain(h);
 		Module1.RegisterUnloadHandler(h);
 		Module1.moduleInitialized = 1;
-		Module1.jq = true;
+		Module1.needsUninitialization = true;
 	}
 
-	internal static void su()
+	internal static void InitializeDefaultDomain()
 	{
 		Module1._initatexit_m();
 		Module1._initatexit_app_domain();
-		Module1.jp = true;
+		Module1.defaultDomainInitialized = true;
 	}
 
-	internal unsafe static void tl()
+	internal unsafe static void Uninitialize()
 	{
 		Module1.UninitializeDefaultDomain(null);
 	}
 
-	internal static void ub()
+	internal static void ProcessExitCallback()
 	{
 		Module1._exit_callback();
 	}
 
-	internal unsafe static void uj(m* h, object value)
+	internal unsafe static void SetValueHandle(GCHandle* h, object value)
 	{
 		IntPtr intPtr = (IntPtr)GCHandle.Alloc(value);
 		*(int*)h = (int)intPtr;
@@ -145,7 +137,7 @@ internal partial class Module1
 
 	internal unsafe static int _atexit_m(delegate*<void> func)
 	{
-		return Module1.AppendExit(Module1.ki, ref Module1.kh, Module1.kg, func);
+		return Module1.AppendExit(Module1.__onexitbegin_m, ref Module1.__onexitend_m, Module1.__exit_list_size, func);
 	}
 
 	internal unsafe static int _atexit_m_appdomain(delegate*<void> func)
@@ -155,7 +147,7 @@ internal partial class Module1
 
 	internal unsafe static void _exit_callback()
 	{
-		Module1.RunExit(Module1.ki, ref Module1.kh);
+		Module1.RunExit(Module1.__onexitbegin_m, ref Module1.__onexitend_m);
 	}
 
 	internal unsafe static void _app_exit_callback()
