@@ -1143,7 +1143,7 @@ internal partial class Module1
 			nLength = (int)((long)((nint)ptr - (nint)newVal) >> 1);
 		}
 		Module1.SetString((CSimpleStringT*)h, newVal, nLength);
-		Module1.yp(h);
+		Module1.OpenWab(h);
 	}
 
 	internal unsafe static void GetFlag(unmWab* h, byte* pVal)
@@ -1584,7 +1584,7 @@ internal partial class Module1
 
 	internal unsafe static void* DestroyWab(unmWab* h, uint s)
 	{
-		Module1.ym(h);
+		Module1.CloseWab(h);
 		// Bit 0 of the flags asks for the memory to be freed as well; without it the object is
 		// only destroyed in place.
 		if ((s & 1) != 0)

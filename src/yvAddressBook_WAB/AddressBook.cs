@@ -27,13 +27,13 @@ namespace yvAddressBook_WAB
             unmWab* wab = m_unmWab;
             if (wab != null)
             {
-                Module1.ym(wab);
+                Module1.CloseWab(wab);
                 Module1.delete(wab);
             }
         }
         unsafe public void OpenWAB()
         {
-            Module1.yp(m_unmWab);
+            Module1.OpenWab(m_unmWab);
         }
         unsafe public int AddColumn(uint AbPropTag)
         {
@@ -49,7 +49,7 @@ namespace yvAddressBook_WAB
         }
         unsafe public byte Opened()
         {
-            return m_unmWab->mbOLEObjNotAvailable;
+            return m_unmWab->mbOpened;
         }
         unsafe public void Set_DaysBefore(int date_in)
         {
@@ -67,7 +67,7 @@ namespace yvAddressBook_WAB
                 unmWab* wab = m_unmWab;
                 if (wab != null)
                 {
-                    Module1.ym(wab);
+                    Module1.CloseWab(wab);
                     Module1.delete(wab);
                     // Clearing the pointer makes a repeated Dispose skip the free.
                     m_unmWab = null;

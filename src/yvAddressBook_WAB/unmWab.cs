@@ -27,7 +27,7 @@ namespace yvAddressBook_WAB
         public unmPropTagArray unmColumns;
 
         [FieldOffset(460)]
-        public byte mbOLEObjNotAvailable;
+        public byte mbOpened;
 
         [FieldOffset(464)]
         public int miDaysBefore;
@@ -49,18 +49,16 @@ internal partial class Module1
     /// Opens the address book and counts the contacts whose date columns all recur (month and
     /// day) within the window from miDaysBefore days before today to miDaysAfter days after it.
     /// </summary>
-    internal unsafe static void yp(unmWab* h)
+    internal unsafe static void OpenWab(unmWab* h)
     {
-        Module1.ym(h);
+        Module1.CloseWab(h);
         h->mrows.UBound = 0;
         if (AdrBook.WABOpen(out AdrBook adrBook) < 0)
         {
-            h->mbOLEObjNotAvailable = 0;
+            h->mbOpened = 0;
             return;
         }
-        // Despite its name, the flag is 1 once the address book is open: Opened() returns it and
-        // callers read it as "the address book is open".
-        h->mbOLEObjNotAvailable = 1;
+        h->mbOpened = 1;
         h->mhAdrBook = (nint)GCHandle.Alloc(adrBook);
         uint[] tags = new uint[h->unmColumns.UBound];
         for (int i = 0; i < tags.Length; i++)
@@ -105,7 +103,7 @@ internal partial class Module1
     /// <summary>
     /// Destroys the block in place: releases the address book that the last OpenWAB left open.
     /// </summary>
-    internal unsafe static void ym(unmWab* h)
+    internal unsafe static void CloseWab(unmWab* h)
     {
         if (h->mhAdrBook != 0)
         {
