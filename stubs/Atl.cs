@@ -1,6 +1,6 @@
 // Stand-in for what Module1 names from ATL: its types are reached only through pointers, and the
 // strings (CStringT, CSimpleStringT) point at string data laid out as Module1 uses it: length at 4,
-// capacity at 8, references at 12, characters at 16. No job runs through them.
+// capacity at 8, references at 12, characters at 16. AddressBook's calls don't reach them.
 using System.Runtime.InteropServices;
 using ATL;
 

@@ -1,5 +1,5 @@
-// Stand-in for the C++/CLI start-up code that Module1 names: its types, flags and exit lists. No
-// job runs through it.
+// Stand-in for the C++/CLI start-up code that Module1 names: its types, flags and exit lists.
+// AddressBook's calls don't reach it.
 using System;
 using System.Runtime.InteropServices;
 using CrtImplementationDetails;

@@ -1,5 +1,5 @@
 // Stand-in for the Windows SDK types that Module1 names. Handles and the structures that Module1
-// reaches only through pointers are empty; no job runs through them.
+// reaches only through pointers are empty; AddressBook's calls don't reach them.
 #pragma warning disable CS0649
 
 internal struct HINSTANCE__
