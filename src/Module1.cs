@@ -309,44 +309,26 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInDllMain()
 	{
-		int num;
 		// uint.MaxValue means no DllMain call is in progress.
-		if (__native_dllmain_reason == uint.MaxValue)
-		{
-			num = 0;
-		}
-		else
-		{
-			num = 1;
-		}
-		return (byte)num != 0;
+		return __native_dllmain_reason != uint.MaxValue;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInProcessAttach()
 	{
-		return (byte)((__native_dllmain_reason == 1) ? 1u : 0u) != 0;
+		return __native_dllmain_reason == 1;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInProcessDetach()
 	{
-		return (byte)((__native_dllmain_reason == 0) ? 1u : 0u) != 0;
+		return __native_dllmain_reason == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInVcclrit()
 	{
-		int num;
-		if (__native_vcclrit_reason == uint.MaxValue)
-		{
-			num = 0;
-		}
-		else
-		{
-			num = 1;
-		}
-		return (byte)num != 0;
+		return __native_vcclrit_reason != uint.MaxValue;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -394,14 +376,14 @@ internal partial class Module1
 
 	internal unsafe static int KeepAliveCallback(void* cookie)
 	{
-		GC.KeepAlive((object)int.MaxValue);
+		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (Module1.IsDefaultDomain() && !defaultDomainInitialized) || (Module1.HasNativeCode() && !nativeInitialized && (int)__native_startup_state == 0);
+		return (Module1.IsDefaultDomain() && !defaultDomainInitialized) || (Module1.HasNativeCode() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -489,9 +471,9 @@ internal partial class Module1
 		{
 			// The final step runs only when this was the last of the counted initializations to be
 			// released.
-			bool num = Interlocked.Decrement(ref Module1.initializedCount) == 0;
+			bool lastRelease = Interlocked.Decrement(ref Module1.initializedCount) == 0;
 			Module1._app_exit_callback();
-			if ((byte)(num ? 1 : 0) != 0)
+			if (lastRelease)
 			{
 				Module1.Uninitialize();
 			}
@@ -504,9 +486,9 @@ internal partial class Module1
 	{
 		try
 		{
-			bool num = (byte)((Interlocked.Decrement(ref Module1.initializedCount) == 0) ? 1u : 0u) != 0;
+			bool lastRelease = Interlocked.Decrement(ref Module1.initializedCount) == 0;
 			Module1.RunAppExitCallbacks();
-			if (num)
+			if (lastRelease)
 			{
 				Module1.Uninitialize();
 			}
@@ -560,7 +542,7 @@ internal partial class Module1
 			{
 				Module1.Cleanup(h, null);
 			}
-			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((GCHandle*)h), (Exception)null);
+			Module1.ThrowModuleLoadException(Module1.GetHandleTarget((GCHandle*)h), null);
 		}
 	}
 
@@ -580,7 +562,7 @@ internal partial class Module1
 	{
 		// The GCHandle starts out empty; later calls store the message for the current stage in
 		// it.
-		IntPtr intPtr = (IntPtr)GCHandle.Alloc((object)null);
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
 		*(int*)h = (int)intPtr;
 		return h;
 	}
@@ -597,7 +579,7 @@ internal partial class Module1
 	internal unsafe static GCHandle* SetHandleTarget(GCHandle* h, string value)
 	{
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)h);
-		gCHandle.Target = (object)value;
+		gCHandle.Target = value;
 		return h;
 	}
 
@@ -626,9 +608,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (Module1.EnsureReady() == flag)
+		if (Module1.EnsureReady())
 		{
 			// 128 bytes holds 32 four-byte function pointers, which matches the capacity of 32 set
 			// just below.
@@ -644,8 +625,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (Module1.EnsureReady() == flag)
+		if (Module1.EnsureReady())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			Module1.__onexitbegin_app_domain = (delegate*<void>*)(void*)intPtr;
@@ -707,7 +687,7 @@ internal partial class Module1
 		uint num = (uint)(*(int*)src);
 		// A null source BSTR copies as null. Running out of memory on a non-null source is raised
 		// as an error and is not returned as null.
-		if ((byte)((num == 0) ? 1 : 0) != 0)
+		if (num == 0)
 		{
 			ptr = null;
 		}
@@ -718,7 +698,7 @@ internal partial class Module1
 			ptr = Module1.SysAllocStringByteLen((sbyte*)(*(int*)src), Module1.SysStringByteLen((ushort*)num));
 		}
 		*(int*)h = (int)ptr;
-		if ((byte)((*(int*)src == 0) ? 1 : 0) == 0 && (byte)(((nint)ptr == 0) ? 1 : 0) != 0)
+		if (*(int*)src != 0 && ptr == null)
 		{
 			Module1.AtlThrow(-2147024882);
 		}
@@ -728,7 +708,7 @@ internal partial class Module1
 	internal unsafe static ushort* CopyBstrValue(CComBSTR* h)
 	{
 		uint num = (uint)(*(int*)h);
-		if ((byte)((num == 0) ? 1 : 0) != 0)
+		if (num == 0)
 		{
 			return null;
 		}
@@ -738,7 +718,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsBstrNull(CComBSTR* h)
 	{
-		return (byte)((*(int*)h == 0) ? 1 : 0) != 0;
+		return *(int*)h == 0;
 	}
 
 	[SpecialName]
@@ -964,13 +944,13 @@ internal partial class Module1
 	{
 		// A negative reference count marks the buffer as locked; it must not be shared or resized
 		// while locked.
-		return (byte)((*(int*)((nint)h + 12) < 0) ? 1 : 0) != 0;
+		return *(int*)((nint)h + 12) < 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsStringDataShared(CStringData* h)
 	{
-		return (byte)((*(int*)((nint)h + 12) > 1) ? 1 : 0) != 0;
+		return *(int*)((nint)h + 12) > 1;
 	}
 
 	internal unsafe static ushort* FindString(ushort* pszBlock, ushort* pszMatch)
@@ -1508,7 +1488,7 @@ internal partial class Module1
 		{
 			nLength = num;
 		}
-		if ((byte)((*(int*)((nint)ptr + 12) > 1) ? 1 : 0) != 0)
+		if (*(int*)((nint)ptr + 12) > 1)
 		{
 			Module1.Fork(h, nLength);
 			return;
